@@ -137,7 +137,7 @@ namespace CustomInstallAction
             }
             else
             {
-                stateSaver.Add("dbName", "TimecheckD");
+                stateSaver.Add("dbName", "Timecheck");
                 stateSaver.Add("Targetdir", InsDir);
                 stateSaver.Add("Targetdir1", InsDir1);
                 stateSaver.Add("TargetdirUploads", InsDirUploads);

@@ -112,7 +112,7 @@ namespace CustomInstallAction
             // rdbExisting
             // 
             this.rdbExisting.AutoSize = true;
-            this.rdbExisting.Location = new System.Drawing.Point(200, 116);
+            this.rdbExisting.Location = new System.Drawing.Point(230, 116);
             this.rdbExisting.Name = "rdbExisting";
             this.rdbExisting.TabIndex = 5;
             this.rdbExisting.Text = "Existing";

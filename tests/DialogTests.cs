@@ -12,9 +12,9 @@ namespace CustomInstallAction.Tests
     {
         /// <summary>
         /// Runs Install with installationType 1 and, once Form1 is open, fills its boxes and
-        /// clicks the named button.
+        /// clicks the named button. Returns the installer, for Commit.
         /// </summary>
-        internal static void InstallWithDialog(IDictionary state, string installDir, string button, params string[] boxes)
+        internal static CustomInstallAction InstallWithDialog(IDictionary state, string installDir, string button, params string[] boxes)
         {
             var installer = new CustomInstallAction { Context = new InstallContext() };
             installer.Context.Parameters["INSTALLDIR"] = installDir;
@@ -45,6 +45,7 @@ namespace CustomInstallAction.Tests
             {
                 timer.Dispose();
             }
+            return installer;
         }
 
         [Fact]
