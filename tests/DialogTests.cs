@@ -65,6 +65,13 @@ namespace CustomInstallAction.Tests
         }
 
         [Fact]
+        public void EncryptIsTripleDesInEcbKeyedWithTheMd5OfTheKey()
+        {
+            // Computed apart from this code, with another TripleDES implementation.
+            Assert.Equal("sZ0wvHboXFptr+MhYe4I1w==", Cryptographys.Cryptography.Encrypt("12/13/2026", "<encryption-key>"));
+        }
+
+        [Fact]
         public void GetOSNameIsUnknownOffWindows()
         {
             Assert.Equal("UNKNOWN", CustomInstallAction.GetOSName());
