@@ -21,6 +21,9 @@ namespace CustomInstallAction.Tests
     {
         public const string Login = "sa";
         public const string Password = "<sa-password>";
+        /// <summary>tests/bin/&lt;configuration&gt;/net48, where the tests run from.</summary>
+        public static readonly DirectoryInfo Output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'));
+        public static readonly string Root = Output.Parent.Parent.Parent.Parent.FullName;
         public readonly string Server;
         private readonly Process process;
         private readonly string dataFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -31,10 +34,7 @@ namespace CustomInstallAction.Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            // tests/bin/<configuration>/net48 -> stubs/SqlServer/bin/<configuration>/net10.0
-            var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'));
-            string root = output.Parent.Parent.Parent.Parent.FullName;
-            string dll = Path.Combine(root, "stubs", "SqlServer", "bin", output.Parent.Name, "net10.0", "SqlServer.dll");
+            string dll = Path.Combine(Root, "stubs", "SqlServer", "bin", Output.Parent.Name, "net10.0", "SqlServer.dll");
             process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + dataFolder + "\" " + port + " TimeCheckSQL " + Login + " \"" + Password + "\"")
             {
                 UseShellExecute = false,
@@ -89,7 +89,7 @@ namespace CustomInstallAction.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            string app = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "app");
+            string app = Path.Combine(StandIn.Root, "app");
             foreach (string file in Directory.GetFiles(app))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             return dir;
