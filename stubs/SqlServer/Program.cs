@@ -3,7 +3,9 @@
 // SQL Server Browser requests (MC-SQLR) on UDP 1434 for one instance name, accepts one login, and
 // carries out the SQL in SQLite, one file per database in the data folder (see Session.cs).
 //
-// Usage: dotnet SqlServer.dll <data folder> <tcp port> <instance name> <login> <password>
+// Usage: dotnet SqlServer.dll <data folder> <tcp port> <instance name> <login> <password> [version]
+// The version is 9.00.1399.06 (SQL Server 2005) unless given; from 11 on, sp_dboption is gone, as
+// it is from SQL Server 2012 on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,16 +18,18 @@ namespace SqlServer
 {
     public static class Program
     {
-        public const string Version = "9.00.1399.06";
+        public static string Version = "9.00.1399.06";
         public const int BrowserPort = 1434;
 
         public static int Main(string[] args)
         {
-            if (args.Length != 5)
+            if (args.Length != 5 && args.Length != 6)
             {
-                Console.Error.WriteLine("usage: SqlServer <data folder> <tcp port> <instance name> <login> <password>");
+                Console.Error.WriteLine("usage: SqlServer <data folder> <tcp port> <instance name> <login> <password> [version]");
                 return 2;
             }
+            if (args.Length == 6)
+                Version = args[5];
             var catalog = new Catalog(args[0]);
             int port = int.Parse(args[1]);
             string instance = args[2], login = args[3], password = args[4];
@@ -34,8 +38,16 @@ namespace SqlServer
             // non-loopback addresses, so <machine name>\instance arrives there.
             var listener = new TcpListener(IPAddress.Any, port);
             listener.Start();
-            var browser = new UdpClient(new IPEndPoint(IPAddress.Any, BrowserPort));
-            new Thread(() => AnswerBrowser(browser, instance, port)) { IsBackground = true }.Start();
+            // A second stand-in on this machine finds UDP 1434 taken and is reached by port only.
+            try
+            {
+                var browser = new UdpClient(new IPEndPoint(IPAddress.Any, BrowserPort));
+                new Thread(() => AnswerBrowser(browser, instance, port)) { IsBackground = true }.Start();
+            }
+            catch (SocketException)
+            {
+                Console.Error.WriteLine("UDP " + BrowserPort + " is taken: no SQL Server Browser answers");
+            }
             Console.WriteLine("listening on port " + port + " as instance " + instance);
             while (true)
             {

@@ -95,7 +95,7 @@ namespace SqlServer
     public class Session : IDisposable
     {
         /// <summary>@@microsoftversion: major version in the top byte, build in the low 16 bits.</summary>
-        private const long MicrosoftVersion = (9L << 24) | 1399;
+        private static readonly long MicrosoftVersion = (long.Parse(Program.Version.Split('.')[0]) << 24) | long.Parse(Program.Version.Split('.')[2]);
         private const string Name = @"(\[(?:[^\]]|\]\])*\]|[\w@#$]+)";
         private const string Literal = @"N?'((?:[^']|'')*)'";
         private static readonly Result[] NoResults = new Result[0];
@@ -164,7 +164,11 @@ namespace SqlServer
             else if ((match = Whole(sql, @"use\s+" + Name)).Success)
                 Use(Unquote(match.Groups[1].Value));
             else if ((match = Whole(sql, @"exec(?:ute)?\s+sp_dboption\s+" + Literal + @"\s*,\s*" + Literal + @"\s*,\s*" + Literal)).Success)
+            {
+                if (MicrosoftVersion >> 24 >= 11)
+                    throw new SqlError(2812, "Could not find stored procedure 'sp_dboption'.");
                 catalog.SetOption(Text(match.Groups[1]), Text(match.Groups[2]), Text(match.Groups[3]));
+            }
             else
                 return Query(sql, parameters, out affected);
             return NoResults;
