@@ -9,6 +9,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Configuration;
 using System.Security.Principal;
 using System.ComponentModel;
 using System.Windows.Forms;
@@ -146,8 +148,11 @@ namespace CustomInstallAction
                 stateSaver.Add("TargetdirDataProcessFile", InsDirDataProcessFile);
                 stateSaver.Add("TargetApp", InsApp);
                 string hostName = System.Net.Dns.GetHostName();
-                CreateCustomDB(hostName + "\\TimeCheckSQL", "sa", "<sa-password>", "Timecheck", stateSaver);
-                OverwriteConnectionString(hostName + "\\TimeCheckSQL", "Timecheck", "sa", "<sa-password>");
+                // The sa password is the setting saPassword in CustomInstallAction.dll.config,
+                // beside this DLL.
+                string saPassword = ConfigurationManager.OpenExeConfiguration(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath).AppSettings.Settings["saPassword"].Value;
+                CreateCustomDB(hostName + "\\TimeCheckSQL", "sa", saPassword, "Timecheck", stateSaver);
+                OverwriteConnectionString(hostName + "\\TimeCheckSQL", "Timecheck", "sa", saPassword);
 
             }
         }
@@ -194,6 +199,7 @@ namespace CustomInstallAction
                         }
                         break;
                 }
+                sqlConn.Close();
             }
             catch (Exception e)
             {
@@ -210,7 +216,9 @@ namespace CustomInstallAction
             string csName = @"Data Source=" + serverName + ";user id=" + userName + ";password=" + password + ";";
             // connStr is stored only here, before any database work, so Commit's cleanup can find
             // a database it may need to drop; a database chosen as Existing never gets this key.
-            stateSaver.Add("connStr", csName);
+            // The state is written to disk, so the login and password go in protected for the
+            // current user.
+            stateSaver.Add("connStr", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(csName), null, DataProtectionScope.CurrentUser)));
             StreamReader stream = new StreamReader(this.DatabaseScriptFilename);
 
 
@@ -284,6 +292,7 @@ namespace CustomInstallAction
                 // The USE must stay the last batch: the script below runs on this same connection,
                 // so its objects land in the new database and not in the login's default one.
                 sqlStatement += " use [" + quotedName + "] ";
+                int index = 0;
                 try
                 {
                     // GO is a client batch separator, not T-SQL, so the text is cut at each " GO "
@@ -291,7 +300,7 @@ namespace CustomInstallAction
                     // text as one batch.
                     string[] splitter = { " GO " };
                     string[] commands = sqlStatement.Split(splitter, StringSplitOptions.None);
-                    for (int index = 0; index < commands.Length; index++)
+                    for (; index < commands.Length; index++)
                     {
                         sqlCmd.CommandText = commands[index].ToString();
                         sqlCmd.CommandTimeout = commandTimeout;
@@ -300,6 +309,15 @@ namespace CustomInstallAction
                 }
                 catch
                 {
+                    stream.Close();
+                    // Only the first batch, CREATE DATABASE, failing means the name is taken; a
+                    // later one failing leaves a new database, which is dropped again.
+                    if (index > 0)
+                    {
+                        DropDatabase(sqlConn, databaseName);
+                        throw new InstallException("Installation cancelled as the Database not created successfully");
+                    }
+                    sqlConn.Close();
                     throw new InstallException("Installation cancelled as the Database already exist,Kindly choose custom option and give some other Database Name ");
                 }
                 try
@@ -342,6 +360,7 @@ namespace CustomInstallAction
             }
             else
             {
+                stream.Close();
                 sqlConn.Close();
                 // installationType "1" is the dialog path, so only that message points to picking
                 // another name.
@@ -625,7 +644,7 @@ namespace CustomInstallAction
                 // the batch and both service packages are placed and looked up beside it.
                 CurrentAssemblyPath = CurrentAssemblyPath.Replace("CustomInstallAction.dll", "");
                 Uri UriPath = new Uri(CurrentAssemblyPath);
-                CurrentAssemblyPath = UriPath.AbsolutePath;
+                CurrentAssemblyPath = UriPath.LocalPath;
                 CurrentAssemblyPathfin = CurrentAssemblyPath + "WindowsService.bat";
                 savedState.Add("Batch", CurrentAssemblyPathfin);
                 strwriterbatch = File.CreateText(CurrentAssemblyPathfin);
@@ -637,15 +656,16 @@ namespace CustomInstallAction
                 strwriterbatch.WriteLine(installutility);
                 strwriterbatch.WriteLine("echo Start installing Data process windows service......");
                 string incomparechangepath = CurrentAssemblyPath + "TimecheckDataProcessSetup/TC_DataProcess_Service_1.5.0.msi";
-                // The URI path uses forward slashes, while msiexec and cmd expect backslashes.
+                // The package paths are written with forward slashes, while msiexec and cmd expect
+                // backslashes; the quotes keep a path with spaces in one piece.
                 incomparechangepath = incomparechangepath.Replace("/", @"\");
-                incomparechangepath = "msiexec /i " + incomparechangepath;
+                incomparechangepath = "msiexec /i \"" + incomparechangepath + "\"";
                 strwriterbatch.WriteLine(incomparechangepath);
                 strwriterbatch.WriteLine("echo finished");
                 strwriterbatch.WriteLine("echo Start Installing Collect raw data windows service......");
                 string chnagepath1 = CurrentAssemblyPath + "TimecheckCollectRawDataSetup/TC_Collect_RawData_Service_1.5.0.msi";
                 chnagepath1 = chnagepath1.Replace("/", @"\");
-                chnagepath1 = "msiexec /i " + chnagepath1;
+                chnagepath1 = "msiexec /i \"" + chnagepath1 + "\"";
                 strwriterbatch.WriteLine(chnagepath1);
                 strwriterbatch.WriteLine("echo finished");
                 strwriterbatch.Flush();
@@ -661,7 +681,7 @@ namespace CustomInstallAction
                 // stack so setup rolls back.
                 if (savedState.Contains("connStr") && savedState.Contains("dbName"))
                 {
-                    string csName = savedState["connStr"].ToString();
+                    string csName = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(savedState["connStr"].ToString()), null, DataProtectionScope.CurrentUser));
                     string dbName = savedState["dbName"].ToString();
                     SqlConnection sqlConn = new SqlConnection(csName);
                     DropDatabase(sqlConn, dbName);

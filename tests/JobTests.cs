@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Xml;
 using Xunit;
 
@@ -15,7 +16,8 @@ namespace CustomInstallAction.Tests
 {
     /// <summary>
     /// The SQL Server stand-in from stubs/, started on a free port and UDP 1434 with the login that
-    /// the default install uses, and stopped after the tests.
+    /// the default install uses, and stopped after the tests; as SQL Server 2005 unless a version
+    /// is given.
     /// </summary>
     public sealed class StandIn : IDisposable
     {
@@ -28,14 +30,18 @@ namespace CustomInstallAction.Tests
         private readonly Process process;
         private readonly string dataFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
-        public StandIn()
+        public StandIn() : this(null)
+        {
+        }
+
+        internal StandIn(string version)
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             string dll = Path.Combine(Root, "stubs", "SqlServer", "bin", Output.Parent.Name, "net10.0", "SqlServer.dll");
-            process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + dataFolder + "\" " + port + " TimeCheckSQL " + Login + " \"" + Password + "\"")
+            process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + dataFolder + "\" " + port + " TimeCheckSQL " + Login + " \"" + Password + "\" " + version)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -95,9 +101,9 @@ namespace CustomInstallAction.Tests
             return dir;
         }
 
-        private CustomInstallAction Custom(IDictionary state, string dir, string database, bool existing = false)
+        private CustomInstallAction Custom(IDictionary state, string dir, string database, bool existing = false, StandIn server = null)
         {
-            return DialogTests.InstallWithDialog(state, dir, "btnOK", "txtServerName", sql.Server, "txtUserName", StandIn.Login,
+            return DialogTests.InstallWithDialog(state, dir, "btnOK", "txtServerName", (server ?? sql).Server, "txtUserName", StandIn.Login,
                 "txtPassword", StandIn.Password, "txtDatabaseName", database, existing ? "rdbExisting" : "rdbNew", "");
         }
 
@@ -143,6 +149,15 @@ namespace CustomInstallAction.Tests
             var failed = Assert.Throws<InstallException>(() => Custom(new Hashtable(), dir, "JobBadScript"));
             Assert.Equal("Installation cancelled as the Database not created successfully", failed.Message);
             Assert.False(sql.Exists("JobBadScript"));
+
+            // From SQL Server 2012 on, sp_dboption is gone: the database is created, then its
+            // options fail.
+            using (var newer = new StandIn("11.00.2100.60"))
+            {
+                failed = Assert.Throws<InstallException>(() => Custom(new Hashtable(), InstallDir(), "JobNoOptions", server: newer));
+                Assert.Equal("Installation cancelled as the Database not created successfully", failed.Message);
+                Assert.False(newer.Exists("JobNoOptions"));
+            }
         }
 
         [Fact]
@@ -172,6 +187,9 @@ namespace CustomInstallAction.Tests
             Assert.Equal("Installation cancelled as the Database already exist, kindly choose the custom option", again.Message);
 
             sql.Scalar("master", "DROP DATABASE [Timecheck]");
+            // The password is a setting beside the DLL, not a string in it.
+            Assert.DoesNotContain(BitConverter.ToString(Encoding.Unicode.GetBytes(StandIn.Password)),
+                BitConverter.ToString(File.ReadAllBytes(Path.Combine(StandIn.Output.FullName, "CustomInstallAction.dll"))));
         }
 
         [Fact]
@@ -179,6 +197,9 @@ namespace CustomInstallAction.Tests
         {
             var state = new Hashtable();
             var installer = Custom(state, InstallDir(), "JobCommitNew");
+            // The setup host writes the state to disk: no password in it.
+            foreach (DictionaryEntry entry in state)
+                Assert.DoesNotContain(StandIn.Password, entry.Value.ToString());
             Assert.ThrowsAny<Exception>(() => installer.Commit(state));
             Assert.False(sql.Exists("JobCommitNew"));
 
