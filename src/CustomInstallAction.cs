@@ -25,7 +25,7 @@ namespace CustomInstallAction
     [RunInstaller(true)]
     public class CustomInstallAction : System.Configuration.Install.Installer
     {
-        #region catrgorized Variables
+        #region Variables
 
         private string existingConnectionString;
         protected string WebConfigFilename
@@ -76,7 +76,7 @@ namespace CustomInstallAction
         private string password = string.Empty;
         #endregion
 
-        #region catrgorized Install
+        #region Install
         public override void Install(IDictionary stateSaver)
         {
             base.Install(stateSaver);
@@ -206,7 +206,7 @@ namespace CustomInstallAction
                 throw e;
             }
         }
-        #region catrgorized CreateCustomDatabase
+        #region CreateCustomDatabase
         /// <summary>
         /// Creates the database only when no file with its name is found, sets its options, then
         /// runs dbScript.sql in it batch by batch.
@@ -414,7 +414,7 @@ namespace CustomInstallAction
             sqlConn.Close();
         }
         #endregion
-        #region catrgorized File Editting
+        #region File Editing
 
         /// <summary>
         /// Encrypts the DBConnection string and the trial dates with one key and writes them into
@@ -690,7 +690,7 @@ namespace CustomInstallAction
             }
         }
         #endregion
-        #region catrgorized Get operating system
+        #region Get operating system
         /// <summary>
         /// Maps Environment.OSVersion to a name: Win32Windows is told apart by minor version, NT by
         /// major, and anything unlisted stays "UNKNOWN".
