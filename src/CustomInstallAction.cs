@@ -43,11 +43,11 @@ namespace CustomInstallAction
         private string dbName = string.Empty;
         private string userId = string.Empty;
         private string dbCreationType = string.Empty;
-        protected string InsDir
+        protected string InsDirMasters
         {
             get { return System.IO.Path.Combine(Context.Parameters["INSTALLDIR"], "Masters"); }
         }
-        protected string InsDir1
+        protected string InsDirLicenseFile
         {
             get { return System.IO.Path.Combine(Context.Parameters["INSTALLDIR"], "LicenseFile"); }
         }
@@ -104,8 +104,8 @@ namespace CustomInstallAction
                         // IDictionary.Add throws on a duplicate key, so each key is added once per
                         // run; Commit reads these keys by name, so they must stay in step with it.
                         stateSaver.Add("dbName", dbName);
-                        stateSaver.Add("Targetdir", InsDir);
-                        stateSaver.Add("Targetdir1", InsDir1);
+                        stateSaver.Add("Targetdir", InsDirMasters);
+                        stateSaver.Add("Targetdir1", InsDirLicenseFile);
                         stateSaver.Add("TargetdirUploads", InsDirUploads);
                         stateSaver.Add("TargetdirManualUploads", InsManualEntryUploads);
                         stateSaver.Add("TargetdirRawDataFile", InsDirRawDataFile);
@@ -140,8 +140,8 @@ namespace CustomInstallAction
             else
             {
                 stateSaver.Add("dbName", "Timecheck");
-                stateSaver.Add("Targetdir", InsDir);
-                stateSaver.Add("Targetdir1", InsDir1);
+                stateSaver.Add("Targetdir", InsDirMasters);
+                stateSaver.Add("Targetdir1", InsDirLicenseFile);
                 stateSaver.Add("TargetdirUploads", InsDirUploads);
                 stateSaver.Add("TargetdirManualUploads", InsManualEntryUploads);
                 stateSaver.Add("TargetdirRawDataFile", InsDirRawDataFile);
@@ -162,7 +162,7 @@ namespace CustomInstallAction
         /// Checks the name in dbName against the chosen mode: New throws if it already exists,
         /// Existing throws if it does not; any other mode passes unchecked.
         /// </summary>
-        private void DBExists(string ConnectionString)
+        private void DBExists(string connectionString)
         {
             try
             {
@@ -179,11 +179,11 @@ namespace CustomInstallAction
                 sqlCmd.Parameters.AddWithValue("@dbName", (object)dbName ?? DBNull.Value);
                 // Convert.ToInt32 turns the null scalar of a no-row result into 0; database ids
                 // start at 1, so 0 always means the name is absent.
-                int Result = Convert.ToInt32(sqlCmd.ExecuteScalar());
+                int databaseId = Convert.ToInt32(sqlCmd.ExecuteScalar());
                 switch (dbCreationType)
                 {
                     case "New":
-                        if (Result != 0)
+                        if (databaseId != 0)
                         {
                             if (sqlConn.State == ConnectionState.Open)
                                 sqlConn.Close();
@@ -191,7 +191,7 @@ namespace CustomInstallAction
                         }
                         break;
                     case "Existing":
-                        if (Result == 0)
+                        if (databaseId == 0)
                         {
                             if (sqlConn.State == ConnectionState.Open)
                                 sqlConn.Close();
@@ -213,12 +213,12 @@ namespace CustomInstallAction
         /// </summary>
         private void CreateCustomDB(string serverName, string userName, string password, string databaseName, IDictionary stateSaver)
         {
-            string csName = @"Data Source=" + serverName + ";user id=" + userName + ";password=" + password + ";";
+            string connectionString = @"Data Source=" + serverName + ";user id=" + userName + ";password=" + password + ";";
             // connStr is stored only here, before any database work, so Commit's cleanup can find
             // a database it may need to drop; a database chosen as Existing never gets this key.
             // The state is written to disk, so the login and password go in protected for the
             // current user.
-            stateSaver.Add("connStr", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(csName), null, DataProtectionScope.CurrentUser)));
+            stateSaver.Add("connStr", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(connectionString), null, DataProtectionScope.CurrentUser)));
             StreamReader stream = new StreamReader(this.DatabaseScriptFilename);
 
 
@@ -227,20 +227,20 @@ namespace CustomInstallAction
             // 30 seconds.
             int commandTimeout = 600;
             string sqlStatement = string.Empty;
-            string sqlStatement1 = string.Empty;
-            sqlStatement1 += "SELECT count(*) FROM sys.master_files where name= @databaseName";
+            string fileCountStatement = string.Empty;
+            fileCountStatement += "SELECT count(*) FROM sys.master_files where name= @databaseName";
 
-            SqlConnection sqlConn = new SqlConnection(csName);
+            SqlConnection sqlConn = new SqlConnection(connectionString);
 
             SqlCommand sqlCmd = sqlConn.CreateCommand();
             sqlConn.Open();
-            sqlCmd.CommandText = sqlStatement1;
+            sqlCmd.CommandText = fileCountStatement;
             sqlCmd.Parameters.AddWithValue("@databaseName", (object)databaseName ?? DBNull.Value);
             // Counts files whose logical name equals databaseName; only a count of 0 takes the
             // create path.
-            int Result = Convert.ToInt32(sqlCmd.ExecuteScalar());
+            int fileCount = Convert.ToInt32(sqlCmd.ExecuteScalar());
             sqlCmd.Parameters.Clear();
-            if (Result == 0)
+            if (fileCount == 0)
             {
                 string quotedName = QuoteIdentifier(databaseName);
                 string literalName = QuoteLiteral(databaseName);
@@ -633,9 +633,9 @@ namespace CustomInstallAction
                 Directory.SetAccessControl(savedState["TargetdirManualUploads"].ToString(), sec3);
                 Directory.SetAccessControl(savedState["TargetApp"].ToString(), sec6);
 
-                StreamWriter strwriterbatch = null;
+                StreamWriter batchWriter = null;
                 string CurrentAssemblyPath = string.Empty;
-                string CurrentAssemblyPathfin =string.Empty;
+                string batchFilePath =string.Empty;
 
                 Assembly assembly;
                 assembly = Assembly.GetAssembly(GetType());
@@ -645,34 +645,34 @@ namespace CustomInstallAction
                 CurrentAssemblyPath = CurrentAssemblyPath.Replace("CustomInstallAction.dll", "");
                 Uri UriPath = new Uri(CurrentAssemblyPath);
                 CurrentAssemblyPath = UriPath.LocalPath;
-                CurrentAssemblyPathfin = CurrentAssemblyPath + "WindowsService.bat";
-                savedState.Add("Batch", CurrentAssemblyPathfin);
-                strwriterbatch = File.CreateText(CurrentAssemblyPathfin);
+                batchFilePath = CurrentAssemblyPath + "WindowsService.bat";
+                savedState.Add("Batch", batchFilePath);
+                batchWriter = File.CreateText(batchFilePath);
                 string echo = "@echo off";
-                strwriterbatch.WriteLine(echo);
-                string installutility = Environment.GetEnvironmentVariable("SystemRoot");
+                batchWriter.WriteLine(echo);
+                string aspnetRegiisCommand = Environment.GetEnvironmentVariable("SystemRoot");
                 // aspnet_regiis -i registers ASP.NET with IIS before the services install.
-                installutility = Path.Combine(installutility, @"Microsoft.NET\Framework\v2.0.50727\aspnet_regiis -i");
-                strwriterbatch.WriteLine(installutility);
-                strwriterbatch.WriteLine("echo Start installing Data process windows service......");
-                string incomparechangepath = CurrentAssemblyPath + "TimecheckDataProcessSetup/TC_DataProcess_Service_1.5.0.msi";
+                aspnetRegiisCommand = Path.Combine(aspnetRegiisCommand, @"Microsoft.NET\Framework\v2.0.50727\aspnet_regiis -i");
+                batchWriter.WriteLine(aspnetRegiisCommand);
+                batchWriter.WriteLine("echo Start installing Data process windows service......");
+                string dataProcessCommand = CurrentAssemblyPath + "TimecheckDataProcessSetup/TC_DataProcess_Service_1.5.0.msi";
                 // The package paths are written with forward slashes, while msiexec and cmd expect
                 // backslashes; the quotes keep a path with spaces in one piece.
-                incomparechangepath = incomparechangepath.Replace("/", @"\");
-                incomparechangepath = "msiexec /i \"" + incomparechangepath + "\"";
-                strwriterbatch.WriteLine(incomparechangepath);
-                strwriterbatch.WriteLine("echo finished");
-                strwriterbatch.WriteLine("echo Start Installing Collect raw data windows service......");
-                string chnagepath1 = CurrentAssemblyPath + "TimecheckCollectRawDataSetup/TC_Collect_RawData_Service_1.5.0.msi";
-                chnagepath1 = chnagepath1.Replace("/", @"\");
-                chnagepath1 = "msiexec /i \"" + chnagepath1 + "\"";
-                strwriterbatch.WriteLine(chnagepath1);
-                strwriterbatch.WriteLine("echo finished");
-                strwriterbatch.Flush();
-                strwriterbatch.Close();
+                dataProcessCommand = dataProcessCommand.Replace("/", @"\");
+                dataProcessCommand = "msiexec /i \"" + dataProcessCommand + "\"";
+                batchWriter.WriteLine(dataProcessCommand);
+                batchWriter.WriteLine("echo finished");
+                batchWriter.WriteLine("echo Start Installing Collect raw data windows service......");
+                string collectRawDataCommand = CurrentAssemblyPath + "TimecheckCollectRawDataSetup/TC_Collect_RawData_Service_1.5.0.msi";
+                collectRawDataCommand = collectRawDataCommand.Replace("/", @"\");
+                collectRawDataCommand = "msiexec /i \"" + collectRawDataCommand + "\"";
+                batchWriter.WriteLine(collectRawDataCommand);
+                batchWriter.WriteLine("echo finished");
+                batchWriter.Flush();
+                batchWriter.Close();
                 // Process.Start does not wait for the batch, so Commit returns while the services
                 // install, and their failures never reach the catch below.
-                Process.Start(CurrentAssemblyPathfin);
+                Process.Start(batchFilePath);
             }
             catch
             {
@@ -681,9 +681,9 @@ namespace CustomInstallAction
                 // stack so setup rolls back.
                 if (savedState.Contains("connStr") && savedState.Contains("dbName"))
                 {
-                    string csName = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(savedState["connStr"].ToString()), null, DataProtectionScope.CurrentUser));
+                    string connectionString = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(savedState["connStr"].ToString()), null, DataProtectionScope.CurrentUser));
                     string dbName = savedState["dbName"].ToString();
-                    SqlConnection sqlConn = new SqlConnection(csName);
+                    SqlConnection sqlConn = new SqlConnection(connectionString);
                     DropDatabase(sqlConn, dbName);
                 }
                 throw;
