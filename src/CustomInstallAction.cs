@@ -302,7 +302,7 @@ namespace CustomInstallAction
                     string[] commands = sqlStatement.Split(splitter, StringSplitOptions.None);
                     for (; index < commands.Length; index++)
                     {
-                        sqlCmd.CommandText = commands[index].ToString();
+                        sqlCmd.CommandText = commands[index];
                         sqlCmd.CommandTimeout = commandTimeout;
                         sqlCmd.ExecuteNonQuery();
                     }
@@ -406,7 +406,6 @@ namespace CustomInstallAction
             sqlStatement += " IF EXISTS (SELECT name FROM master.dbo.sysdatabases WHERE name = @dbName) DROP DATABASE [" + QuoteIdentifier(dbName) + "] ";
             sqlConn.Open();
             SqlCommand cmd = sqlConn.CreateCommand();
-            cmd.Connection = sqlConn;
             cmd.CommandText = sqlStatement;
             cmd.CommandType = CommandType.Text;
             cmd.Parameters.AddWithValue("@dbName", (object)dbName ?? DBNull.Value);
@@ -633,23 +632,15 @@ namespace CustomInstallAction
                 Directory.SetAccessControl(savedState["TargetdirManualUploads"].ToString(), sec3);
                 Directory.SetAccessControl(savedState["TargetApp"].ToString(), sec6);
 
-                StreamWriter batchWriter = null;
-                string CurrentAssemblyPath = string.Empty;
-                string batchFilePath =string.Empty;
-
-                Assembly assembly;
-                assembly = Assembly.GetAssembly(GetType());
-                CurrentAssemblyPath = assembly.CodeBase;
+                string CurrentAssemblyPath = Assembly.GetAssembly(GetType()).CodeBase;
                 // CodeBase is a file URI to this DLL; cutting the file name leaves its folder, so
                 // the batch and both service packages are placed and looked up beside it.
                 CurrentAssemblyPath = CurrentAssemblyPath.Replace("CustomInstallAction.dll", "");
-                Uri UriPath = new Uri(CurrentAssemblyPath);
-                CurrentAssemblyPath = UriPath.LocalPath;
-                batchFilePath = CurrentAssemblyPath + "WindowsService.bat";
+                CurrentAssemblyPath = new Uri(CurrentAssemblyPath).LocalPath;
+                string batchFilePath = CurrentAssemblyPath + "WindowsService.bat";
                 savedState.Add("Batch", batchFilePath);
-                batchWriter = File.CreateText(batchFilePath);
-                string echo = "@echo off";
-                batchWriter.WriteLine(echo);
+                StreamWriter batchWriter = File.CreateText(batchFilePath);
+                batchWriter.WriteLine("@echo off");
                 string aspnetRegiisCommand = Environment.GetEnvironmentVariable("SystemRoot");
                 // aspnet_regiis -i registers ASP.NET with IIS before the services install.
                 aspnetRegiisCommand = Path.Combine(aspnetRegiisCommand, @"Microsoft.NET\Framework\v2.0.50727\aspnet_regiis -i");
