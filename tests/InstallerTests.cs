@@ -78,12 +78,12 @@ namespace CustomInstallAction.Tests
         }
     }
 
-    public class JobTests : IClassFixture<StandIn>
+    public class InstallerTests : IClassFixture<StandIn>
     {
         private const string Key = "<encryption-key>";
         private readonly StandIn sql;
 
-        public JobTests(StandIn sql)
+        public InstallerTests(StandIn sql)
         {
             this.sql = sql;
             // Pooled connections left in a database would keep it from being dropped.
@@ -132,10 +132,10 @@ namespace CustomInstallAction.Tests
         public void NewDatabaseIsCreatedWithTheScriptAndWebConfigPointsAtIt()
         {
             string dir = InstallDir();
-            Custom(new Hashtable(), dir, "JobNew");
+            Custom(new Hashtable(), dir, "TestNew");
 
-            Assert.Equal(0, Convert.ToInt32(sql.Scalar("JobNew", "SELECT COUNT(*) FROM Attendance")));
-            AssertWebConfig(dir, sql.Server, "JobNew");
+            Assert.Equal(0, Convert.ToInt32(sql.Scalar("TestNew", "SELECT COUNT(*) FROM Attendance")));
+            AssertWebConfig(dir, sql.Server, "TestNew");
         }
 
         [Fact]
@@ -146,32 +146,32 @@ namespace CustomInstallAction.Tests
 
             string dir = InstallDir();
             File.WriteAllText(Path.Combine(dir, "dbScript.sql"), "CREATE TABLE Good (ID int)\nGO\nCREATE TABLE WITH NO NAME\nGO\n");
-            var failed = Assert.Throws<InstallException>(() => Custom(new Hashtable(), dir, "JobBadScript"));
+            var failed = Assert.Throws<InstallException>(() => Custom(new Hashtable(), dir, "TestBadScript"));
             Assert.Equal("Installation cancelled as the Database not created successfully", failed.Message);
-            Assert.False(sql.Exists("JobBadScript"));
+            Assert.False(sql.Exists("TestBadScript"));
 
             // From SQL Server 2012 on, sp_dboption is gone: the database is created, then its
             // options fail.
             using (var newer = new StandIn("11.00.2100.60"))
             {
-                failed = Assert.Throws<InstallException>(() => Custom(new Hashtable(), InstallDir(), "JobNoOptions", server: newer));
+                failed = Assert.Throws<InstallException>(() => Custom(new Hashtable(), InstallDir(), "TestNoOptions", server: newer));
                 Assert.Equal("Installation cancelled as the Database not created successfully", failed.Message);
-                Assert.False(newer.Exists("JobNoOptions"));
+                Assert.False(newer.Exists("TestNoOptions"));
             }
         }
 
         [Fact]
         public void ExistingDatabaseIsUsedAsItIsAndAnAbsentOneIsRefused()
         {
-            sql.Scalar("master", "CREATE DATABASE [JobExisting]");
+            sql.Scalar("master", "CREATE DATABASE [TestExisting]");
             object databases = sql.Scalar("master", "SELECT COUNT(*) FROM sys.databases");
             string dir = InstallDir();
-            Custom(new Hashtable(), dir, "JobExisting", existing: true);
+            Custom(new Hashtable(), dir, "TestExisting", existing: true);
 
-            AssertWebConfig(dir, sql.Server, "JobExisting");
+            AssertWebConfig(dir, sql.Server, "TestExisting");
             Assert.Equal(databases, sql.Scalar("master", "SELECT COUNT(*) FROM sys.databases"));
 
-            var absent = Assert.Throws<InstallException>(() => Custom(new Hashtable(), InstallDir(), "JobAbsent", existing: true));
+            var absent = Assert.Throws<InstallException>(() => Custom(new Hashtable(), InstallDir(), "TestAbsent", existing: true));
             Assert.Equal("Database name does not exists", absent.Message);
         }
 
@@ -196,23 +196,23 @@ namespace CustomInstallAction.Tests
         public void CommitFailureDropsOnlyTheDatabaseThatInstallCreated()
         {
             var state = new Hashtable();
-            var installer = Custom(state, InstallDir(), "JobCommitNew");
+            var installer = Custom(state, InstallDir(), "TestCommitNew");
             // The setup host writes the state to disk: no password in it.
             foreach (DictionaryEntry entry in state)
                 Assert.DoesNotContain(StandIn.Password, entry.Value.ToString());
             Assert.ThrowsAny<Exception>(() => installer.Commit(state));
-            Assert.False(sql.Exists("JobCommitNew"));
+            Assert.False(sql.Exists("TestCommitNew"));
 
             state = new Hashtable();
             installer = Default(state, InstallDir());
             Assert.ThrowsAny<Exception>(() => installer.Commit(state));
             Assert.False(sql.Exists("Timecheck"));
 
-            sql.Scalar("master", "CREATE DATABASE [JobCommitExisting]");
+            sql.Scalar("master", "CREATE DATABASE [TestCommitExisting]");
             state = new Hashtable();
-            installer = Custom(state, InstallDir(), "JobCommitExisting", existing: true);
+            installer = Custom(state, InstallDir(), "TestCommitExisting", existing: true);
             Assert.ThrowsAny<Exception>(() => installer.Commit(state));
-            Assert.True(sql.Exists("JobCommitExisting"));
+            Assert.True(sql.Exists("TestCommitExisting"));
         }
     }
 }
